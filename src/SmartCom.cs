@@ -507,9 +507,7 @@ namespace QScalp.SmartComConnector
             CancelStock();
             try
             {
-                // Listens to cfg.u.SecCode while CancelStock cancels stockSymbol, so both must
-                // name the same instrument.
-                server.ListenBidAsks(cfg.u.SecCode);
+                server.ListenBidAsks(stockSymbol);
                 SetStatus(stockConnected, strConnected);
             }
             catch (Exception e)
@@ -849,8 +847,7 @@ namespace QScalp.SmartComConnector
             {
                 try
                 {
-                    // Uses cfg.u.SecCode rather than traderSecCode.
-                    server.CancelOrder(traderPorfolio, cfg.u.SecCode, oid.ToString());
+                    server.CancelOrder(traderPorfolio, traderSecCode, oid.ToString());
                     return null;
                 }
                 catch (Exception e)
