@@ -18,11 +18,12 @@ namespace QScalp.Tests
     {
         const string connected = "Соединение установлено";
         static readonly string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StServer.txt");
+        static readonly string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml");
         static readonly List<object> log = new List<object>();
 
         static SmartComTests()
         {
-            cfg.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml"));
+            cfg.Load(settings);
             Hook();
         }
 
@@ -83,7 +84,7 @@ namespace QScalp.Tests
 
         public SmartComTests()
         {
-            cfg.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml"));
+            cfg.Load(settings);
             Environment.SetEnvironmentVariable("STSERVER_DATA", data);
             lock (log) log.Clear();
         }
