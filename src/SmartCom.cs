@@ -632,9 +632,10 @@ namespace QScalp.SmartComConnector
 
             if (!isTraderWorking)
             {
+                isTraderWorking = true;
+
                 if (IsConnected) ConnectTrader();
                 else Connect();
-                isTraderWorking = true;
             }
             return b;
         }
