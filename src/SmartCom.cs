@@ -24,13 +24,13 @@ namespace QScalp.SmartComConnector
 
         /// <summary>
         /// The stop wait polls every svcStopSleep ms for svcStopTries rounds, so at most about 10 *
-        /// 200 = 2000 ms; waitForTread is the Join timeout in ms before the checker thread is
+        /// 200 = 2000 ms; waitForThread is the Join timeout in ms before the checker thread is
         /// aborted.
         /// </summary>
         const int
             svcStopSleep = 10,
             svcStopTries = 200,
-            waitForTread = 2000;
+            waitForThread = 2000;
 
         #region GetSecList
         SecList secList;
@@ -197,11 +197,11 @@ namespace QScalp.SmartComConnector
                     {
                         // Flags are cleared before interrupting so the checker sees that work has
                         // stopped; Abort is used only if the thread has not exited within
-                        // waitForTread ms.
+                        // waitForThread ms.
                         IsConnected = false;
                         isWorking = false;
                         checkerThread.Interrupt();
-                        checkerThread.Join(waitForTread);
+                        checkerThread.Join(waitForThread);
                         if (checkerThread.IsAlive) checkerThread.Abort();
 
                         if (server != null && server.IsConnected()) server.disconnect();
