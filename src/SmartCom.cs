@@ -567,7 +567,7 @@ namespace QScalp.SmartComConnector
         StatusUpdateHandler traderConnected;
         StatusUpdateHandler traderDisconnected;
         StatusUpdateHandler traderBroken;
-        string traderPorfolio = string.Empty;
+        string traderPortfolio = string.Empty;
         string traderSecCode = string.Empty;
         Dictionary<string, long> oNumbers = new Dictionary<string, long>();
 
@@ -621,11 +621,11 @@ namespace QScalp.SmartComConnector
             bool b;
             // Any change of instrument or account deactivates the trader and rebinds it. The
             // return value reports whether the binding changed.
-            if (traderSecCode != secCode || traderPorfolio != cfg.u.Account)
+            if (traderSecCode != secCode || traderPortfolio != cfg.u.Account)
             {
                 ((ITrader)this).Deactivate();
                 traderSecCode = secCode;
-                traderPorfolio = cfg.u.Account;
+                traderPortfolio = cfg.u.Account;
                 b = true;
             }
             else b = false;
@@ -655,7 +655,7 @@ namespace QScalp.SmartComConnector
         {
             try
             {
-                server.CancelPortfolio(traderPorfolio);
+                server.CancelPortfolio(traderPortfolio);
             }
             catch (Exception e)
             {
@@ -668,7 +668,7 @@ namespace QScalp.SmartComConnector
             CancelPortfolio();
             try
             {
-                server.ListenPortfolio(traderPorfolio);
+                server.ListenPortfolio(traderPortfolio);
                 SetStatus(traderConnected, strConnected);
             }
             catch (Exception e)
@@ -719,7 +719,7 @@ namespace QScalp.SmartComConnector
             // Only updates for the active account and instrument are handled, and only after an
             // order has been sent in this session.
             if (transId > 0 &&
-                portfolio == traderPorfolio &&
+                portfolio == traderPortfolio &&
                 symbol == traderSecCode)
             {
                 long oid = LongId(orderid);
@@ -783,7 +783,7 @@ namespace QScalp.SmartComConnector
             long tno = LongId(tradeno);
             // Trade numbers must increase, so replayed or duplicate trades are skipped. Fills
             // whose orderno was never seen are reported with order id 0.
-            if (tno > lastTradeNo && portfolio == traderPorfolio && symbol == traderSecCode)
+            if (tno > lastTradeNo && portfolio == traderPortfolio && symbol == traderSecCode)
             {
                 lastTradeNo = tno;
                 if (transId > 0)
@@ -806,7 +806,7 @@ namespace QScalp.SmartComConnector
                 try
                 {
                     server.PlaceOrder(
-                        traderPorfolio,
+                        traderPortfolio,
                         traderSecCode,
                         action,
                         StOrder_Type.StOrder_Type_Limit,
@@ -848,7 +848,7 @@ namespace QScalp.SmartComConnector
             {
                 try
                 {
-                    server.CancelOrder(traderPorfolio, traderSecCode, oid.ToString());
+                    server.CancelOrder(traderPortfolio, traderSecCode, oid.ToString());
                     return null;
                 }
                 catch (Exception e)
