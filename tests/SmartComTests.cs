@@ -11,7 +11,7 @@ using Xunit;
 namespace QScalp.Tests
 {
     /// <summary>
-    /// The jobs through SmartCom.Instance and the stand-in server, with the shipped settings loaded
+    /// Each provider of SmartCom.Instance against the stand-in server, with the shipped settings loaded
     /// as the start loads them. Everything that arrives goes into one log that the tests wait on.
     /// </summary>
     public class SmartComTests : IDisposable
